@@ -1,4 +1,4 @@
-using dalnefen.Toolkit14;
+using bosxixi.Toolkit14;
 using System.Collections.ObjectModel;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
@@ -377,7 +377,7 @@ namespace WhisperUI
                 if (IsConnected)
                 {
                     // Disconnect
-                    using var busy = MakeBusy();
+                    using var disconnectBusy = MakeBusy();
                     try
                     {
                         await sshService.DisconnectAsync();
