@@ -100,6 +100,9 @@ public static partial class AppGlobalSettings
     // Chat backend.
     public static string LocalLLMServerHost { get => Get("http://localhost:5213"); set => Put(value); }
     public static bool UseOllama { get => Get(true); set => Put(value); }
+    public static string OllamaHost { get => Get("http://localhost:11434"); set => Put(value); }
+    public static string OllamaModel { get => Get("llama3.2"); set => Put(value); }
+    public static string TargetLanguage { get => Get("English"); set => Put(value); }
     public static string ActiveLLM { get => Get("Auto"); set => Put(value); }
     public static bool UseLlamaCpp { get => Get(false); set => Put(value); }
     public static bool CustomLargeLanguageModelEnabled { get => Get(false); set => Put(value); }
