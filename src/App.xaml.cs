@@ -1,6 +1,10 @@
 using bosxixi.Toolkit14;
 using bosxixi.UI2;
+using bosxixi.UI2.Services;
+using Linux;
+using PDFAnalyzer.VectorDB;
 using SimpleInjector;
+using WhisperUI.HttpStartServers;
 
 namespace WhisperUI;
 
@@ -35,5 +39,14 @@ public partial class App : Application
 
         container.RegisterSingleton<ThemeColorViewModel>();
         container.RegisterSingleton<AIMediaToolkitPageViewModel>();
+
+        // The chat and what it is handed.
+        container.RegisterSingleton<IHttpStartServer, LocalLLMHttpStartServer>();
+        container.RegisterSingleton<IRecordClient, ArecordRecordClient>();
+        container.RegisterSingleton<IMediaPlayerInstance, AplayMediaPlayerInstance>();
+        container.RegisterSingleton<IUnkownFunctions, AlsaUnkownFunctions>();
+        container.RegisterSingleton<IRAGServiceFactory, RAGServiceFactory>();
+        container.RegisterSingleton<IDatabaseHelper, SqliteDatabaseHelper>();
+        container.RegisterSingleton<Llama2ChatPageViewModel>();
     }
 }
