@@ -48,5 +48,9 @@ public partial class App : Application
         container.RegisterSingleton<IRAGServiceFactory, RAGServiceFactory>();
         container.RegisterSingleton<IDatabaseHelper, SqliteDatabaseHelper>();
         container.RegisterSingleton<Llama2ChatPageViewModel>();
+
+        // The AI SSH assistant.
+        container.RegisterSingleton<WhisperUI.Services.IAISSHService, WhisperUI.Services.AISSHService>();
+        container.RegisterSingleton<AISSHPageViewModel>();
     }
 }
