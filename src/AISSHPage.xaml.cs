@@ -16,10 +16,8 @@ public sealed partial class AISSHPage : Page
         InitializeComponent();
         VM.ScrollToBottomCallback = () =>
         {
-            if (ChatListView.Items.Count > 0)
-            {
-                ChatListView.ScrollIntoView(ChatListView.Items[ChatListView.Items.Count - 1]);
-            }
+            ChatScrollViewer.UpdateLayout();
+            ChatScrollViewer.ChangeView(null, ChatScrollViewer.ScrollableHeight, null);
         };
     }
 
