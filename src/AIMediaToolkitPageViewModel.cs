@@ -74,11 +74,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
     {
         this.customEvent = customEvent;
         UseLocalDispather = false;
-        ChatMessages.CollectionChanged += (s, e) =>
-        {
-            RaisePropertyChanged(nameof(HasChatMessages));
-            ScrollToBottomCallback?.Invoke();
-        };
+        ChatMessages.CollectionChanged += (s, e) => RaisePropertyChanged(nameof(HasChatMessages));
 
         PickFileCommand = new SimpleCommand(async p =>
         {
@@ -115,7 +111,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
             using var busy = MakeBusyWithElapsedTime();
             using var op = customEvent.StartOp($"{nameof(AIMediaToolkitPageViewModel)}_{nameof(GenerateCommandCommand)}");
             var request = UserPrompt;
-            ChatMessages.Add(new MediaToolkitChatMessage { IsUserMessage = true, Content = request });
+            Add(new MediaToolkitChatMessage { IsUserMessage = true, Content = request });
             try
             {
                 if (!HasMediaFile)
@@ -137,7 +133,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
 
                 GeneratedCommand = block.Groups[1].Value.Trim();
                 XamarinExtension.AddUpdate(op, "command_generated", GeneratedCommand);
-                ChatMessages.Add(new MediaToolkitChatMessage
+                Add(new MediaToolkitChatMessage
                 {
                     IsCommandMessage = true,
                     Header = "ffmpeg command",
@@ -178,7 +174,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
                 var output = $"{result.StandardOutput}\n{result.StandardError}".Trim();
                 if (result.ExitCode == 0)
                 {
-                    ChatMessages.Add(new MediaToolkitChatMessage { Header = "Output", Content = output.IfEmptyUse("No output."), Icon = "\uE8FB" });
+                    Add(new MediaToolkitChatMessage { Header = "Output", Content = output.IfEmptyUse("No output."), Icon = "\uE8FB" });
                 }
                 else
                 {
@@ -235,7 +231,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
     /// </summary>
     private async Task OpenAsync(string path)
     {
-        using var busy = MakeBusy();
+        using var busy = MakeBusyWithElapsedTime();
         using var op = customEvent.StartOp($"{nameof(AIMediaToolkitPageViewModel)}_{nameof(PickFileCommand)}");
         try
         {
@@ -336,8 +332,14 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
         }
     }
 
-    private void AddError(string header, string content)
+    private void AddError(string header, string content) => Add(new MediaToolkitChatMessage { Header = header, Content = content, Icon = "\uE783" });
+
+    /// <summary>
+    /// The view scrolls after the list has taken the new message.
+    /// </summary>
+    private void Add(MediaToolkitChatMessage message)
     {
-        ChatMessages.Add(new MediaToolkitChatMessage { Header = header, Content = content, Icon = "\uE783" });
+        ChatMessages.Add(message);
+        ScrollToBottomCallback?.Invoke();
     }
 }
