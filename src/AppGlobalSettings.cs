@@ -114,6 +114,14 @@ public static partial class AppGlobalSettings
     public static bool TranslatorLLMAlwaysUseCPU { get => Get(false); set => Put(value); }
     public static bool XChatGPTUseGPU { get => Get(false); set => Put(value); }
 
+    // The app's local LLM server (UseOllama false): the command line that starts it, and the model folder.
+    public static string LocalLLMServerCommand { get => Get(string.Empty); set => Put(value); }
+    public static string LocalLLMModelFolder
+    {
+        get => Get(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WhisperUI", "models"));
+        set => Put(value);
+    }
+
     // Chat header.
     public static bool XChatGPTChatLLMShowPreviewLabelControl { get => Get(false); set => Put(value); }
     public static bool XChatGPTChatLLMShowLogoControl { get => Get(true); set => Put(value); }

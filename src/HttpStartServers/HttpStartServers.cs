@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using bosxixi.Toolkit14;
+
 namespace WhisperUI.HttpStartServers;
 
 /// <summary>
@@ -13,11 +16,30 @@ public interface ICanUseGPU
     bool UseGPU { get; set; }
 }
 
+/// <summary>
+/// Starts the program that the LocalLLMServerCommand setting names (a command line) on GlobalApp.Host, told
+/// whether to use the GPU, unless a server already answers there; it returns at once and the server stops
+/// with the app.
+/// </summary>
 public class LocalLLMHttpStartServer : IHttpStartServer, ICanUseGPU
 {
     public bool UseGPU { get; set; }
 
-    public Task StartServerAsync() => throw new NotImplementedException();
+    public async Task StartServerAsync()
+    {
+        var command = AppGlobalSettings.LocalLLMServerCommand.Trim();
+        if (command.IsEmptyItems() || (await bosxixi.ScorpioPlayer.Core.Extension.GetUrlStringAsync(GlobalApp.Host + "/api/llama/paths")).IsNotEmptyItems())
+        {
+            return;
+        }
+
+        var quoted = command.StartsWith('"');
+        var end = quoted ? command.IndexOf('"', 1) : command.IndexOf(' ');
+        var file = end < 0 ? command.Trim('"') : command[(quoted ? 1 : 0)..end];
+        var arguments = end < 0 ? string.Empty : command[(end + 1)..];
+        var server = Process.Start(new ProcessStartInfo(file, $"{arguments} --urls {GlobalApp.Host} --usegpu {UseGPU}"));
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => server.Kill();
+    }
 }
 
 public class HotKeyHttpStartServerMini

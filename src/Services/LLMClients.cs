@@ -22,7 +22,8 @@ public interface IGPTClient : IDisposable
 
 public static class GPTCommon
 {
-    public static Task<string> GetCurrentModelGPTPathAsync() => throw new NotImplementedException();
+    /// <summary>The folder of the local models (setting LocalLLMModelFolder), made when missing.</summary>
+    public static Task<string> GetCurrentModelGPTPathAsync() => Task.FromResult(Directory.CreateDirectory(AppGlobalSettings.LocalLLMModelFolder).FullName);
 
     /// <summary>A system prompt's ###LANG### becomes the target language setting.</summary>
     public static string WithLanguage(string systemPrompt) => systemPrompt.Replace("###LANG###", AppGlobalSettings.TargetLanguage);

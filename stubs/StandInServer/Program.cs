@@ -5,6 +5,9 @@
 // Start: dotnet run --project stubs/StandInServer --urls http://127.0.0.1:PORT
 using StandInServer;
 
-var app = WebApplication.CreateBuilder(args).Build();
+var builder = WebApplication.CreateBuilder(args);
+builder.Services.AddSignalR();
+var app = builder.Build();
 app.MapOllama();
+app.MapLocalLlama();
 app.Run();
