@@ -137,6 +137,15 @@ public static partial class AppGlobalSettings
     public static string ActiveSpeech { get => Get("Auto"); set => Put(value); }
     public static string ActiveSpeechListener { get => Get("Auto"); set => Put(value); }
 
+    // Spoken answers: the aplay playback device (null where there are no speakers) and the speech services.
+    public static string PlaybackDevice { get => Get("default"); set => Put(value); }
+    public static string PiperHost { get => Get("http://localhost:5000"); set => Put(value); }
+    public static string PiperPath { get => Get(string.Empty); set => Put(value); }
+    public static string PiperModel { get => Get("en_US-lessac-medium.onnx"); set => Put(value); }
+    public static string AzureSpeechEndpoint { get => Get("https://eastus.tts.speech.microsoft.com"); set => Put(value); }
+    public static string AzureSpeechKey { get => Get(string.Empty); set => Put(value); }
+    public static string AzureSpeechVoice { get => Get("en-US-JennyNeural"); set => Put(value); }
+
     // What the assistant may change.
     [AISettings] public static string AssistantName { get => Get(string.Empty); set => Put(value); }
     [AISettings] public static string AssistantVoiceGender { get => Get(string.Empty); set => Put(value); }

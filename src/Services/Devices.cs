@@ -50,14 +50,38 @@ namespace bosxixi.UI2.Services
         public Task StopRecordingAsync() => throw new NotImplementedException();
     }
 
-    /// <summary>Plays audio files with aplay.</summary>
+    /// <summary>
+    /// Plays audio files with aplay on the PlaybackDevice setting, one at a time. The file is read at once,
+    /// so it may go as soon as playing starts.
+    /// </summary>
     public class AplayMediaPlayerInstance : IMediaPlayerInstance
     {
-        public void Stop() => throw new NotImplementedException();
+        private System.Diagnostics.Process _aplay;
 
-        public void Play(string path) => throw new NotImplementedException();
+        public void Stop() => _aplay?.Kill();
 
-        public Task PlayAsync(string path) => throw new NotImplementedException();
+        public void Play(string path) => _ = PlayAsync(path);
+
+        /// <summary>Ends when the playback ends or is stopped.</summary>
+        public Task PlayAsync(string path)
+        {
+            Stop();
+            var audio = File.ReadAllBytes(path);
+            var aplay = _aplay = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("aplay", ["-q", "-D", WhisperUI.AppGlobalSettings.PlaybackDevice, "-"]) { RedirectStandardInput = true });
+            return Task.Run(async () =>
+            {
+                try
+                {
+                    await aplay.StandardInput.BaseStream.WriteAsync(audio);
+                    aplay.StandardInput.Close();
+                }
+                catch (IOException)
+                {
+                    // Stopped while the audio was still being handed over.
+                }
+                await aplay.WaitForExitAsync();
+            });
+        }
     }
 }
 
