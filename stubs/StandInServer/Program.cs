@@ -10,4 +10,5 @@ builder.Services.AddSignalR();
 var app = builder.Build();
 app.MapOllama();
 app.MapLocalLlama();
+app.MapSpeech();
 app.Run();
