@@ -42,7 +42,7 @@ public partial class App : Application
 
         // The chat and what it is handed.
         container.RegisterSingleton<IHttpStartServer, LocalLLMHttpStartServer>();
-        container.RegisterSingleton<IRecordClient, ArecordRecordClient>();
+        container.RegisterSingleton<IRecordClient, StandInMicrophone>();
         container.RegisterSingleton<IMediaPlayerInstance, AplayMediaPlayerInstance>();
         container.RegisterSingleton<IUnkownFunctions, AlsaUnkownFunctions>();
         container.RegisterSingleton<IRAGServiceFactory, RAGServiceFactory>();

@@ -137,6 +137,12 @@ public static partial class AppGlobalSettings
     public static string ActiveSpeech { get => Get("Auto"); set => Put(value); }
     public static string ActiveSpeechListener { get => Get("Auto"); set => Put(value); }
 
+    // Listening: the whisper server, the Whisper.net model, the capture device (else the first) and the hotkey port.
+    public static string XChatGPTListenHost { get => Get("http://localhost:8080"); set => Put(value); }
+    public static string XChatGPTListenModelPath { get => Get(string.Empty); set => Put(value); }
+    public static string XChatGPTRecordDevice { get => Get(string.Empty); set => Put(value); }
+    public static int XChatGPTHotkeyPort { get => Get(5214); set => Put(value); }
+
     // What the assistant may change.
     [AISettings] public static string AssistantName { get => Get(string.Empty); set => Put(value); }
     [AISettings] public static string AssistantVoiceGender { get => Get(string.Empty); set => Put(value); }

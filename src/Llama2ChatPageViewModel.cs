@@ -448,7 +448,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                             mediaPlayerInstance.Play(fn);
                         }
 
-                        if (_recordingSignal == "signal received")
+                        if (signal == "signal received")
                         {
                             var localPath = fn;
 

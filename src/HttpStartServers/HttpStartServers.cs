@@ -20,11 +20,36 @@ public class LocalLLMHttpStartServer : IHttpStartServer, ICanUseGPU
     public Task StartServerAsync() => throw new NotImplementedException();
 }
 
+/// <summary>
+/// Lets another program send record signals: each request to http://127.0.0.1:{XChatGPTHotkeyPort}/ raises
+/// SignalReceived with its body as the signal ("signal received" starts a recording, any other stops it).
+/// </summary>
 public class HotKeyHttpStartServerMini
 {
+    private readonly System.Net.HttpListener _listener = new();
+
     public event EventHandler<string> SignalReceived;
 
-    public Task StartServerAsync() => throw new NotImplementedException();
+    /// <summary>Returns once the port listens; requests are then served in the background.</summary>
+    public Task StartServerAsync()
+    {
+        _listener.Prefixes.Add($"http://127.0.0.1:{AppGlobalSettings.XChatGPTHotkeyPort}/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (_listener.IsListening)
+            {
+                var context = await _listener.GetContextAsync();
+                using (var reader = new StreamReader(context.Request.InputStream))
+                {
+                    var signal = (await reader.ReadToEndAsync()).Trim();
+                    context.Response.Close();
+                    SignalReceived?.Invoke(this, signal);
+                }
+            }
+        });
+        return Task.CompletedTask;
+    }
 }
 
 public class RagHttpStartServerMini

@@ -1,3 +1,9 @@
+using System.Diagnostics;
+using System.Text;
+using CliWrap;
+using Linux;
+using WhisperUI;
+
 namespace bosxixi.UI2.Services
 {
     /// <summary>
@@ -43,11 +49,60 @@ namespace bosxixi.UI2.Services
     /// <summary>Records from the audio capture device with arecord.</summary>
     public class ArecordRecordClient : IRecordClient
     {
+        private CancellationTokenSource? _stop;
+        private CommandTask<CommandResult>? _arecord;
+
         public bool IsRecording { get; private set; }
 
-        public Task StartRecordingAsync(Func<string, Task> onRecorded, CancellationToken cancellationToken) => throw new NotImplementedException();
+        /// <summary>
+        /// Starts arecord on the device that the setting names, else on the session's device, into a 16 kHz mono
+        /// WAV file that goes to <paramref name="onRecorded"/> when arecord ends. Throws when arecord can't open it.
+        /// </summary>
+        public async Task StartRecordingAsync(Func<string, Task> onRecorded, CancellationToken cancellationToken)
+        {
+            var file = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.wav");
+            var device = AppGlobalSettings.XChatGPTRecordDevice is { Length: > 0 } named ? named : AlsaUnkownFunctions.SessionDevice ?? "default";
+            var error = new StringBuilder();
+            _stop = new CancellationTokenSource();
+            var arecord = _arecord = Cli.Wrap("arecord")
+                .WithArguments(["-q", "-D", device, "-f", "S16_LE", "-r", "16000", "-c", "1", "-t", "wav", file])
+                .WithStandardErrorPipe(PipeTarget.ToStringBuilder(error))
+                .WithValidation(CommandResultValidation.None)
+                .ExecuteAsync(cancellationToken, _stop.Token);
+            if (await Task.WhenAny(arecord.Task, Task.Delay(500)) == arecord.Task)
+            {
+                File.Delete(file);
+                throw new InvalidOperationException($"arecord could not record from {device}: {error}");
+            }
 
-        public Task StopRecordingAsync() => throw new NotImplementedException();
+            IsRecording = true;
+            _ = Task.Run(async () =>
+            {
+                await Ended(arecord);
+                IsRecording = false;
+                await onRecorded(file);
+            });
+        }
+
+        public async Task StopRecordingAsync()
+        {
+            _stop?.Cancel();
+            if (_arecord is { } arecord)
+            {
+                await Ended(arecord);
+            }
+        }
+
+        private static async Task Ended(CommandTask<CommandResult> arecord)
+        {
+            try
+            {
+                await arecord;
+            }
+            catch (OperationCanceledException)
+            {
+            }
+        }
     }
 
     /// <summary>Plays audio files with aplay.</summary>
@@ -66,8 +121,18 @@ namespace Linux
     /// <summary>The ALSA capture devices (arecord -L).</summary>
     public class AlsaUnkownFunctions : IUnkownFunctions
     {
-        public IEnumerable<string> GetAudioCaptureDevices() => throw new NotImplementedException();
+        /// <summary>The device the audio session was opened on; ArecordRecordClient records from it.</summary>
+        public static string? SessionDevice { get; private set; }
 
-        public void StartAudioSessionWithDevice(string device) => throw new NotImplementedException();
+        /// <summary>The PCM names that arecord -L lists, less "null", which only discards.</summary>
+        public IEnumerable<string> GetAudioCaptureDevices()
+        {
+            using var arecord = Process.Start(new ProcessStartInfo("arecord", "-L") { RedirectStandardOutput = true })!;
+            var names = arecord.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Length > 0 && !char.IsWhiteSpace(l[0]) && l != "null").ToArray();
+            arecord.WaitForExit();
+            return names;
+        }
+
+        public void StartAudioSessionWithDevice(string device) => SessionDevice = device;
     }
 }
