@@ -44,12 +44,11 @@ public class AskByVoiceTests(AppFixture app)
             await http.PostAsync(hotkey_url, new StringContent("signal received"));
             await Until(() => vm.IsRecording, "the record signal did not start a recording");
             await http.PostAsync(hotkey_url, new StringContent("signal stopped"));
-            await Until(() => vm.Messages.Count >= sent + 2, "the recording was not sent");
+            await Until(() => vm.Messages.Count >= sent + 2 && vm.Messages.Last().Message is not null, "the recording was not sent and answered");
 
             Assert.False(vm.IsRecording);
             Assert.Equal(heard, vm.Messages[sent].Message);
-            await foreach (var _ in vm.Messages[sent + 1].MessageGenerator) { }
-            await Until(() => vm.Messages.Last().Message is not null, "the chat did not answer");
+            Assert.True(vm.Messages.Last().IsSystemMessage);
             Assert.Contains(heard, vm.Messages.Last().Message);
         }
         finally
