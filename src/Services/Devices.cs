@@ -63,6 +63,7 @@ namespace bosxixi.UI2.Services
             var file = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.wav");
             var device = AppGlobalSettings.XChatGPTRecordDevice is { Length: > 0 } named ? named : AlsaUnkownFunctions.SessionDevice ?? "default";
             var error = new StringBuilder();
+            _stop?.Cancel();
             _stop = new CancellationTokenSource();
             var arecord = _arecord = Cli.Wrap("arecord")
                 .WithArguments(["-q", "-D", device, "-f", "S16_LE", "-r", "16000", "-c", "1", "-t", "wav", file])
