@@ -11,4 +11,5 @@ var app = builder.Build();
 app.MapOllama();
 app.MapLocalLlama();
 app.MapSpeech();
+app.MapListen();
 app.Run();
