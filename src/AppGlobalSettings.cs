@@ -165,4 +165,8 @@ public static partial class AppGlobalSettings
     public static bool XChatGPTChatLLMModelParamsEmbeddingMode { get => Get(false); set => Put(value); }
     public static bool XChatGPTChatLLMModelParamsMulMatQ { get => Get(true); set => Put(value); }
     public static bool XChatGPTChatLLMModelParamsVocabOnly { get => Get(false); set => Put(value); }
+
+    // Attached documents: the embedding model on the Ollama host, and the port of the app's RAG search server.
+    public static string OllamaEmbeddingModel { get => Get("nomic-embed-text"); set => Put(value); }
+    public static int RagServerPort { get => Get(5214); set => Put(value); }
 }

@@ -535,7 +535,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         });
     }
 
-    private async Task AddAttachmentAsync()
+    public async Task AddAttachmentAsync()
     {
         if (SelectedFiles.IsNotEmptyItems())
         {

@@ -1,3 +1,4 @@
+using bosxixi.Toolkit;
 using Windows.Storage;
 
 namespace WpfAppSCNotesLlama
@@ -37,6 +38,8 @@ namespace Outburst.Plugin.AudioNotes.App.Models
 
         public StorageFile WinRTFile { get; }
         public FileInfo File { get; }
-        public bool IsPictureFile => throw new NotImplementedException();
+        public bool IsPictureFile => File.Name.IsPictureType();
+
+        public override string ToString() => File.Name;
     }
 }

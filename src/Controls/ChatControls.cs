@@ -30,5 +30,6 @@ public class Llama2LogoControl : UserControl
 
 public static class NativeResource
 {
-    public static string embedding_gguf => throw new NotImplementedException();
+    /// <summary>The embedding model that documents and questions are embedded with.</summary>
+    public static string embedding_gguf => AppGlobalSettings.OllamaEmbeddingModel;
 }

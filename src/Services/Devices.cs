@@ -53,7 +53,9 @@ namespace bosxixi.UI2.Services
     /// <summary>Plays audio files with aplay.</summary>
     public class AplayMediaPlayerInstance : IMediaPlayerInstance
     {
-        public void Stop() => throw new NotImplementedException();
+        private System.Diagnostics.Process _aplay;
+
+        public void Stop() => _aplay?.Kill();
 
         public void Play(string path) => throw new NotImplementedException();
 

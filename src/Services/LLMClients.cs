@@ -22,7 +22,7 @@ public interface IGPTClient : IDisposable
 
 public static class GPTCommon
 {
-    public static Task<string> GetCurrentModelGPTPathAsync() => throw new NotImplementedException();
+    public static Task<string> GetCurrentModelGPTPathAsync() => Task.FromResult(Path.GetDirectoryName(AppGlobalSettings.ModelFilePathForLLM) is { Length: > 0 } folder ? folder : AppContext.BaseDirectory);
 
     /// <summary>A system prompt's ###LANG### becomes the target language setting.</summary>
     public static string WithLanguage(string systemPrompt) => systemPrompt.Replace("###LANG###", AppGlobalSettings.TargetLanguage);
@@ -186,14 +186,16 @@ public class OllamaGPTClient : IGPTClient
     {
         var content = new WordsIAsyncEnumerable.WordsIAsyncEnumerator { StopSeconds = AppGlobalSettings.XChatGPTChatLLMStopSeconds };
         var session = new WordsIAsyncEnumerable(content) { Images = images };
-        history.Add(images is { Length: > 0 }
-            ? new { role = "user", content = prompt, images = images.Select(i => Convert.ToBase64String(File.ReadAllBytes(i))).ToArray() }
-            : new { role = "user", content = prompt });
         Task.Run(async () =>
         {
             var text = new StringBuilder();
             try
             {
+                // With attached documents, the chunks most like the question go with it; they are the answer's References.
+                (var asked, session.References) = await RagHelper.AddContextAsync(RAGService, prompt, token);
+                history.Add(images is { Length: > 0 }
+                    ? new { role = "user", content = asked, images = images.Select(i => Convert.ToBase64String(File.ReadAllBytes(i))).ToArray() }
+                    : new { role = "user", content = asked });
                 await foreach (var word in StreamAsync(token))
                 {
                     text.Append(word);

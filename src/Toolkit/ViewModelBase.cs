@@ -75,7 +75,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
         return Set(propertyName!, ref field, value);
     }
 
-    protected void RaisePropertyChanged(string propertyName)
+    public void RaisePropertyChanged(string propertyName)
     {
         if (UseLocalDispather && _dispatcher is not null && !_dispatcher.HasThreadAccess)
         {
