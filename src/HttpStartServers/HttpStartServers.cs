@@ -89,7 +89,7 @@ public class RagHttpStartServerMini
                 var lines = File.Exists(index) ? (await File.ReadAllTextAsync(index)).FromJSONObject<SqlVectorRecord[]>() : null;
                 if (lines is null)
                 {
-                    var texts = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Where(t => t.Length > 0).ToArray();
+                    var texts = text.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     var vectors = await RagHelper.EmbedAsync(texts, query["e"]);
                     lines = texts.Select((t, i) => new SqlVectorRecord(i.ToString(), vectors[i], t)).ToArray();
                     Directory.CreateDirectory(query["r"]!);

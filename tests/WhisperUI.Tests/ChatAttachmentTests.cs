@@ -156,6 +156,7 @@ public class ChatAttachmentTests(AppFixture app)
     {
         var vm = await LoadedChat();
         var txt = TempFile(".txt", "apples are red\nthe sky is blue\ngrass is green"u8.ToArray());
+        var port = AppGlobalSettings.RagServerPort;
         AppGlobalSettings.UseOllamaRag = true;
         AppGlobalSettings.RagServerPort = AppFixture.FreePort();
         try
@@ -172,7 +173,7 @@ public class ChatAttachmentTests(AppFixture app)
         finally
         {
             AppGlobalSettings.UseOllamaRag = false;
-            AppGlobalSettings.RagServerPort = 5214;
+            AppGlobalSettings.RagServerPort = port;
         }
     });
 }
