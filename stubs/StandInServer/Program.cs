@@ -12,4 +12,5 @@ app.MapOllama();
 app.MapLocalLlama();
 app.MapSpeech();
 app.MapListen();
+app.MapEmbeddings();
 app.Run();
