@@ -114,6 +114,16 @@ public static partial class AppGlobalSettings
     public static bool TranslatorLLMAlwaysUseCPU { get => Get(false); set => Put(value); }
     public static bool XChatGPTUseGPU { get => Get(false); set => Put(value); }
 
+    // Chat backends: the Ollama proxy, Groq and Azure OpenAI.
+    public static string OllamaProxyHost { get => Get("http://localhost:11434"); set => Put(value); }
+    public static string GroqHost { get => Get("https://api.groq.com/openai/v1"); set => Put(value); }
+    public static string GroqApiKey { get => Get(string.Empty); set => Put(value); }
+    public static string GroqModel { get => Get("llama-3.3-70b-versatile"); set => Put(value); }
+    public static string AzureOpenAIEndpoint { get => Get(string.Empty); set => Put(value); }
+    public static string AzureOpenAIDeployment { get => Get(string.Empty); set => Put(value); }
+    public static string AzureOpenAIKey { get => Get(string.Empty); set => Put(value); }
+    public static string AzureOpenAIApiVersion { get => Get("2024-10-21"); set => Put(value); }
+
     // Chat header.
     public static bool XChatGPTChatLLMShowPreviewLabelControl { get => Get(false); set => Put(value); }
     public static bool XChatGPTChatLLMShowLogoControl { get => Get(true); set => Put(value); }

@@ -5,6 +5,9 @@ using bosxixi.Toolkit14;
 using Newtonsoft.Json.Linq;
 using WhisperUI;
 using PDFAnalyzer.VectorDB;
+using LLama;
+using LLama.Common;
+using LLama.Transformers;
 
 namespace Apps.ChatGPT.Services;
 
@@ -22,7 +25,7 @@ public interface IGPTClient : IDisposable
 
 public static class GPTCommon
 {
-    public static Task<string> GetCurrentModelGPTPathAsync() => throw new NotImplementedException();
+    public static Task<string> GetCurrentModelGPTPathAsync() => Task.FromResult(Path.GetDirectoryName(AppGlobalSettings.ModelFilePathForLLM) is { Length: > 0 } folder ? folder : AppContext.BaseDirectory);
 
     /// <summary>A system prompt's ###LANG### becomes the target language setting.</summary>
     public static string WithLanguage(string systemPrompt) => systemPrompt.Replace("###LANG###", AppGlobalSettings.TargetLanguage);
@@ -153,6 +156,16 @@ public class OllamaGPTClient : IGPTClient
 
     protected virtual string Host => AppGlobalSettings.OllamaHost.TrimEnd('/');
 
+    protected virtual string WantedModel => AppGlobalSettings.OllamaModel;
+
+    /// <summary>The models the server offers.</summary>
+    protected virtual async Task<string[]> ModelsAsync() =>
+        JObject.Parse(await http.GetStringAsync($"{Host}/api/tags"))["models"]?.Select(m => (string)m["name"]).ToArray() ?? [];
+
+    protected virtual object UserMessage(string prompt, string[] images) => images is { Length: > 0 }
+        ? new { role = "user", content = prompt, images = images.Select(i => Convert.ToBase64String(File.ReadAllBytes(i))).ToArray() }
+        : new { role = "user", content = prompt };
+
     /// <summary>
     /// Starts a conversation with the system prompt on the configured model, or the server's first one;
     /// false when the server doesn't answer or has no model.
@@ -161,9 +174,8 @@ public class OllamaGPTClient : IGPTClient
     {
         try
         {
-            var tags = JObject.Parse(await http.GetStringAsync($"{Host}/api/tags"));
-            var models = tags["models"]?.Select(m => (string)m["name"]).ToArray() ?? Array.Empty<string>();
-            ModelName = models.FirstOrDefault(m => m.IsEqualToInsensitive(AppGlobalSettings.OllamaModel)) ?? models.FirstOrDefault();
+            var models = await ModelsAsync();
+            ModelName = models.FirstOrDefault(m => m.IsEqualToInsensitive(WantedModel)) ?? models.FirstOrDefault();
             if (ModelName is null)
             {
                 return false;
@@ -186,9 +198,7 @@ public class OllamaGPTClient : IGPTClient
     {
         var content = new WordsIAsyncEnumerable.WordsIAsyncEnumerator { StopSeconds = AppGlobalSettings.XChatGPTChatLLMStopSeconds };
         var session = new WordsIAsyncEnumerable(content) { Images = images };
-        history.Add(images is { Length: > 0 }
-            ? new { role = "user", content = prompt, images = images.Select(i => Convert.ToBase64String(File.ReadAllBytes(i))).ToArray() }
-            : new { role = "user", content = prompt });
+        history.Add(UserMessage(prompt, images));
         Task.Run(async () =>
         {
             var text = new StringBuilder();
@@ -233,47 +243,122 @@ public class OllamaGPTClient : IGPTClient
         }
     }
 
-    public void Dispose() { }
+    public virtual void Dispose() { }
 }
 
-public class OllamaGPTProxyClient : IGPTClient
+/// <summary>An Ollama server reached through a proxy: Ollama's API on the OllamaProxyHost setting.</summary>
+public class OllamaGPTProxyClient(ICustomEvent customEvent) : OllamaGPTClient(customEvent)
 {
-    public OllamaGPTProxyClient(ICustomEvent customEvent) { }
-    public IRAGService RAGService { get; set; }
-    public string ModelName { get; }
-    public Task<bool> CreateNewSession(string systemPrompt) => throw new NotImplementedException();
-    public IAsyncEnumerable<string> InferAsync(string prompt, string[] images, CancellationToken token) => throw new NotImplementedException();
-    public void Dispose() { }
+    protected override string Host => AppGlobalSettings.OllamaProxyHost.TrimEnd('/');
 }
 
-public class GroqGPTClient : IGPTClient
+/// <summary>
+/// OpenAI-style chat completions (Groq's API: {GroqHost}/models, streamed {GroqHost}/chat/completions) with the
+/// GroqApiKey setting; no key, no session.
+/// </summary>
+public class GroqGPTClient(ICustomEvent customEvent) : OllamaGPTClient(customEvent)
 {
-    public GroqGPTClient(ICustomEvent customEvent) { }
-    public IRAGService RAGService { get; set; }
-    public string ModelName { get; }
-    public Task<bool> CreateNewSession(string systemPrompt) => throw new NotImplementedException();
-    public IAsyncEnumerable<string> InferAsync(string prompt, string[] images, CancellationToken token) => throw new NotImplementedException();
-    public void Dispose() { }
+    protected override string Host => AppGlobalSettings.GroqHost.TrimEnd('/');
+    protected override string WantedModel => AppGlobalSettings.GroqModel;
+    protected virtual string Key => AppGlobalSettings.GroqApiKey;
+    protected virtual string ModelsUrl => $"{Host}/models";
+    protected virtual string ChatUrl => $"{Host}/chat/completions";
+
+    protected virtual HttpRequestMessage Request(HttpMethod method, string url)
+    {
+        var request = new HttpRequestMessage(method, url);
+        request.Headers.Authorization = new("Bearer", Key);
+        return request;
+    }
+
+    protected override async Task<string[]> ModelsAsync()
+    {
+        if (Key.IsEmptyItems() || Host.IsEmptyItems()) return [];
+        using var response = (await http.SendAsync(Request(HttpMethod.Get, ModelsUrl))).EnsureSuccessStatusCode();
+        return JObject.Parse(await response.Content.ReadAsStringAsync())["data"]?.Select(m => (string)m["id"]).ToArray() ?? [];
+    }
+
+    protected override object UserMessage(string prompt, string[] images) => images is { Length: > 0 }
+        ? new { role = "user", content = images.Select(i => (object)new { type = "image_url", image_url = new { url = "data:image/jpeg;base64," + Convert.ToBase64String(File.ReadAllBytes(i)) } }).Prepend(new { type = "text", text = prompt }).ToArray() }
+        : new { role = "user", content = prompt };
+
+    protected override async IAsyncEnumerable<string> StreamAsync([EnumeratorCancellation] CancellationToken token)
+    {
+        using var request = Request(HttpMethod.Post, ChatUrl);
+        request.Content = new StringContent(new { model = ModelName, messages = history, stream = true }.ToJSONString(false), Encoding.UTF8, "application/json");
+        using var response = (await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)).EnsureSuccessStatusCode();
+        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(token));
+        string line;
+        while ((line = await reader.ReadLineAsync(token)) is not null && line != "data: [DONE]")
+        {
+            if (!line.StartsWith("data: ")) continue;
+            var word = (string)JObject.Parse(line[6..])["choices"]?[0]?["delta"]?["content"];
+            if (word.IsNotEmptyItems()) yield return word;
+        }
+    }
 }
 
-public class AzureAIGPTClient : IGPTClient
+/// <summary>
+/// Azure OpenAI chat completions on the AzureOpenAIEndpoint, AzureOpenAIDeployment, AzureOpenAIKey and
+/// AzureOpenAIApiVersion settings; the deployment is the model in use.
+/// </summary>
+public class AzureAIGPTClient(ICustomEvent customEvent) : GroqGPTClient(customEvent)
 {
-    public AzureAIGPTClient(ICustomEvent customEvent) { }
-    public IRAGService RAGService { get; set; }
-    public string ModelName { get; }
-    public Task<bool> CreateNewSession(string systemPrompt) => throw new NotImplementedException();
-    public IAsyncEnumerable<string> InferAsync(string prompt, string[] images, CancellationToken token) => throw new NotImplementedException();
-    public void Dispose() { }
+    protected override string Host => AppGlobalSettings.AzureOpenAIEndpoint.TrimEnd('/');
+    protected override string WantedModel => AppGlobalSettings.AzureOpenAIDeployment;
+    protected override string Key => AppGlobalSettings.AzureOpenAIKey;
+    protected override string ModelsUrl => $"{Host}/openai/models?api-version={AppGlobalSettings.AzureOpenAIApiVersion}";
+    protected override string ChatUrl => $"{Host}/openai/deployments/{WantedModel}/chat/completions?api-version={AppGlobalSettings.AzureOpenAIApiVersion}";
+
+    protected override HttpRequestMessage Request(HttpMethod method, string url)
+    {
+        var request = new HttpRequestMessage(method, url);
+        request.Headers.Add("api-key", Key);
+        return request;
+    }
+
+    protected override async Task<string[]> ModelsAsync() => WantedModel.IsNotEmptyItems() && (await base.ModelsAsync()).Length > 0 ? [WantedModel] : [];
 }
 
-public class LlamaGPTClient : IGPTClient
+/// <summary>
+/// A local .gguf model run in process by LLamaSharp (CPU backend); no session where the file isn't there.
+/// </summary>
+public class LlamaGPTClient(ICustomEvent customEvent) : OllamaGPTClient(customEvent)
 {
-    public LlamaGPTClient(ICustomEvent customEvent) { }
-    public string GGUF { get; set; }
+    private LLamaWeights _weights;
+    private LLamaContext _context;
+    private ChatSession _session;
+
     public bool IsCustomModel { get; set; }
-    public IRAGService RAGService { get; set; }
-    public string ModelName { get; }
-    public Task<bool> CreateNewSession(string systemPrompt) => throw new NotImplementedException();
-    public IAsyncEnumerable<string> InferAsync(string prompt, string[] images, CancellationToken token) => throw new NotImplementedException();
-    public void Dispose() { }
+
+    public override async Task<bool> CreateNewSession(string systemPrompt)
+    {
+        if (!File.Exists(GGUF)) return false;
+        try
+        {
+            Dispose();
+            var parameters = new ModelParams(GGUF) { ContextSize = (uint)AppGlobalSettings.XChatGPTChatLLMModelParamsContextSize };
+            _weights = await LLamaWeights.LoadFromFileAsync(parameters);
+            _context = _weights.CreateContext(parameters);
+            var chat = new ChatHistory();
+            if (systemPrompt.IsNotEmptyItems()) chat.AddMessage(AuthorRole.System, GPTCommon.WithLanguage(systemPrompt));
+            _session = new ChatSession(new InteractiveExecutor(_context), chat).WithHistoryTransform(new PromptTemplateTransformer(_weights, true));
+            ModelName = Path.GetFileNameWithoutExtension(GGUF);
+            return true;
+        }
+        catch (Exception e)
+        {
+            this.customEvent.TrackError(e);
+            return false;
+        }
+    }
+
+    protected override IAsyncEnumerable<string> StreamAsync(CancellationToken token) =>
+        _session.ChatAsync(new ChatHistory.Message(AuthorRole.User, (string)JObject.FromObject(history[^1])["content"]), new InferenceParams { MaxTokens = 1024 }, token);
+
+    public override void Dispose()
+    {
+        _context?.Dispose();
+        _weights?.Dispose();
+    }
 }

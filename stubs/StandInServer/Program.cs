@@ -7,4 +7,5 @@ using StandInServer;
 
 var app = WebApplication.CreateBuilder(args).Build();
 app.MapOllama();
+app.MapOpenAI();
 app.Run();
