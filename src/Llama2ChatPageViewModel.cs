@@ -1810,6 +1810,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     var message = sb.ToString();
 
                     this._gptClient?.Dispose();
+                    _gptClient = null;
                     #region Add More Looad options
 
                     if (AppGlobalSettings.IsChatGGUFApp)
@@ -1869,8 +1870,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
                     if(_gptClient?.RAGService is null)
                     {
-                        _gptClient.RAGService = _RAGService;
+                        _gptClient?.RAGService = _RAGService;
                     }
+                    IsReady = _gptClient is not null;
                 }
             }
 

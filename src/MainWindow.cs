@@ -14,6 +14,7 @@ public sealed class MainWindow : Window, INavigation, IWindowAccessor
     private readonly (string Title, string Glyph, Type Page)[] _pages =
     {
         ("AI Media Toolkit", "\uE8B2", typeof(AIMediaToolkitPage)),
+        ("Chat", "\uE8BD", typeof(ChatPage)),
     };
 
     public NavigationView NavigationView { get; }

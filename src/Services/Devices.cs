@@ -53,7 +53,7 @@ namespace bosxixi.UI2.Services
     /// <summary>Plays audio files with aplay.</summary>
     public class AplayMediaPlayerInstance : IMediaPlayerInstance
     {
-        public void Stop() => throw new NotImplementedException();
+        public void Stop() { }
 
         public void Play(string path) => throw new NotImplementedException();
 
