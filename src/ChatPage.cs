@@ -59,7 +59,8 @@ public sealed class ChatPage : Page
         }
 
         var root = new Grid();
-        foreach (var element in new FrameworkElement[] { _header, progress, _status, _scroll, input })
+        var header = new ScrollViewer { Content = _header, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Enabled };
+        foreach (var element in new FrameworkElement[] { header, progress, _status, _scroll, input })
         {
             root.RowDefinitions.Add(new RowDefinition { Height = element == _scroll ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
             Grid.SetRow(element, root.Children.Count);
