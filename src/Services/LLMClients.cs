@@ -25,6 +25,7 @@ public interface IGPTClient : IDisposable
 
 public static class GPTCommon
 {
+    /// <summary>The folder where local .gguf models are looked for: that of ModelFilePathForLLM, else the app's own.</summary>
     public static Task<string> GetCurrentModelGPTPathAsync() => Task.FromResult(Path.GetDirectoryName(AppGlobalSettings.ModelFilePathForLLM) is { Length: > 0 } folder ? folder : AppContext.BaseDirectory);
 
     /// <summary>A system prompt's ###LANG### becomes the target language setting.</summary>
