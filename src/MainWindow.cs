@@ -15,6 +15,7 @@ public sealed class MainWindow : Window, INavigation, IWindowAccessor
     {
         ("AI Media Toolkit", "\uE8B2", typeof(AIMediaToolkitPage)),
         ("AI SSH", "\uE756", typeof(AISSHPage)),
+        ("Chat", "\uE8BD", typeof(ChatPage)),
     };
 
     public NavigationView NavigationView { get; }

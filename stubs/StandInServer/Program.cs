@@ -13,4 +13,5 @@ app.MapLocalLlama();
 app.MapSpeech();
 app.MapListen();
 app.MapEmbeddings();
+app.MapOpenAI();
 app.Run();
