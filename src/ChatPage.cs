@@ -60,7 +60,8 @@ public sealed class ChatPage : Page
 
         var root = new Grid();
         var header = new ScrollViewer { Content = _header, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Enabled };
-        foreach (var element in new FrameworkElement[] { header, progress, _status, _scroll, input })
+        InputBar.Children.Add(new ChatRecordToggle(VM));
+        foreach (var element in new FrameworkElement[] { header, progress, _status, _scroll, new ChatAttachmentsBar(VM) { Margin = new Thickness(12, 0, 12, 0) }, input })
         {
             root.RowDefinitions.Add(new RowDefinition { Height = element == _scroll ? new GridLength(1, GridUnitType.Star) : GridLength.Auto });
             Grid.SetRow(element, root.Children.Count);
@@ -141,9 +142,19 @@ public sealed class ChatPage : Page
         {
             Stream(words, text);
         }
+        var content = new StackPanel { Spacing = 6, Children = { text } };
+        foreach (var path in item.ImagePath ?? [])
+        {
+            content.Children.Add(new Image { Source = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(path)), Height = 96, HorizontalAlignment = HorizontalAlignment.Left });
+        }
+        if (item.References is IEnumerable<PDFAnalyzer.VectorDB.TextChunk> references)
+        {
+            content.Children.Add(new TextBlock { Opacity = 0.8, TextWrapping = TextWrapping.Wrap,
+                Text = string.Join("\n", references.Select(r => $"{Path.GetFileName(r.Source?.File)}, page {r.Page}: {r.Text}")) });
+        }
         return new Border
         {
-            Child = text, Padding = new Thickness(10), CornerRadius = new CornerRadius(8), MaxWidth = 720,
+            Child = content, Padding = new Thickness(10), CornerRadius = new CornerRadius(8), MaxWidth = 720,
             HorizontalAlignment = item.IsSystemMessage ? HorizontalAlignment.Left : HorizontalAlignment.Right,
             Background = new SolidColorBrush(item.IsSystemMessage ? Microsoft.UI.Colors.DimGray : Microsoft.UI.Colors.SteelBlue),
         };
