@@ -227,16 +227,28 @@ public class OllamaGPTClient : IGPTClient
         return session;
     }
 
-    /// <summary>The words of the answer to the conversation so far, as the server streams them.</summary>
-    protected virtual async IAsyncEnumerable<string> StreamAsync([EnumeratorCancellation] CancellationToken token)
+    protected virtual string ChatUrl => $"{Host}/api/chat";
+
+    protected virtual HttpRequestMessage Request(HttpMethod method, string url) => new(method, url);
+
+    /// <summary>The lines of the server's streamed answer to the conversation so far.</summary>
+    protected async IAsyncEnumerable<string> ChatLinesAsync([EnumeratorCancellation] CancellationToken token)
     {
-        var body = new { model = ModelName, messages = history, stream = true }.ToJSONString(false);
-        using var request = new HttpRequestMessage(HttpMethod.Post, $"{Host}/api/chat") { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-        using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token);
-        response.EnsureSuccessStatusCode();
+        using var request = Request(HttpMethod.Post, ChatUrl);
+        request.Content = new StringContent(new { model = ModelName, messages = history, stream = true }.ToJSONString(false), Encoding.UTF8, "application/json");
+        using var response = (await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)).EnsureSuccessStatusCode();
         using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(token));
         string line;
         while ((line = await reader.ReadLineAsync(token)) is not null)
+        {
+            yield return line;
+        }
+    }
+
+    /// <summary>The words of the answer to the conversation so far, as the server streams them.</summary>
+    protected virtual async IAsyncEnumerable<string> StreamAsync([EnumeratorCancellation] CancellationToken token)
+    {
+        await foreach (var line in ChatLinesAsync(token))
         {
             if (line.IsEmptyItems()) continue;
             var chunk = JObject.Parse(line);
@@ -265,9 +277,9 @@ public class GroqGPTClient(ICustomEvent customEvent) : OllamaGPTClient(customEve
     protected override string WantedModel => AppGlobalSettings.GroqModel;
     protected virtual string Key => AppGlobalSettings.GroqApiKey;
     protected virtual string ModelsUrl => $"{Host}/models";
-    protected virtual string ChatUrl => $"{Host}/chat/completions";
+    protected override string ChatUrl => $"{Host}/chat/completions";
 
-    protected virtual HttpRequestMessage Request(HttpMethod method, string url)
+    protected override HttpRequestMessage Request(HttpMethod method, string url)
     {
         var request = new HttpRequestMessage(method, url);
         request.Headers.Authorization = new("Bearer", Key);
@@ -287,13 +299,9 @@ public class GroqGPTClient(ICustomEvent customEvent) : OllamaGPTClient(customEve
 
     protected override async IAsyncEnumerable<string> StreamAsync([EnumeratorCancellation] CancellationToken token)
     {
-        using var request = Request(HttpMethod.Post, ChatUrl);
-        request.Content = new StringContent(new { model = ModelName, messages = history, stream = true }.ToJSONString(false), Encoding.UTF8, "application/json");
-        using var response = (await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)).EnsureSuccessStatusCode();
-        using var reader = new StreamReader(await response.Content.ReadAsStreamAsync(token));
-        string line;
-        while ((line = await reader.ReadLineAsync(token)) is not null && line != "data: [DONE]")
+        await foreach (var line in ChatLinesAsync(token))
         {
+            if (line == "data: [DONE]") yield break;
             if (!line.StartsWith("data: ")) continue;
             var word = (string)JObject.Parse(line[6..])["choices"]?[0]?["delta"]?["content"];
             if (word.IsNotEmptyItems()) yield return word;
