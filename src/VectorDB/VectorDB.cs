@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Text;
 using bosxixi.ScorpioPlayer.Core;
 using bosxixi.Toolkit;
@@ -30,11 +29,8 @@ public class TextChunk
     public int TotalPage { get; set; }
     public float[] Vectors { get; set; }
 
-    private (string Text, string Hash) _hash;
-
     /// <summary>The cache key of the chunk: a hash of its text.</summary>
-    public string TextHashId => _hash.Text == Text ? _hash.Hash
-        : (_hash = (Text, Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(Text))).ToLowerInvariant())).Hash;
+    public string TextHashId => new MemoryStream(Encoding.UTF8.GetBytes(Text)).GetMD5String();
 }
 
 public class SearchHit
