@@ -365,7 +365,7 @@ public class LlamaGPTClient(ICustomEvent customEvent) : OllamaGPTClient(customEv
     }
 
     protected override IAsyncEnumerable<string> StreamAsync(CancellationToken token) =>
-        _session.ChatAsync(new ChatHistory.Message(AuthorRole.User, (string)JObject.FromObject(history[^1])["content"]), new InferenceParams { MaxTokens = 1024 }, token);
+        _session.ChatAsync(new ChatHistory.Message(AuthorRole.User, (string)JObject.FromObject(history[^1])["content"]), new InferenceParams { MaxTokens = 1024, AntiPrompts = [_weights.Vocab.LLamaTokenToString(_weights.Vocab.EOS, true)] }, token);
 
     public override void Dispose()
     {
