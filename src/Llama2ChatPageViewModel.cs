@@ -2001,6 +2001,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     }
                 }
 
+                if (ggf.IsEmptyItems() && File.Exists(AppGlobalSettings.ModelFilePathForLLM))
+                    ggf = AppGlobalSettings.ModelFilePathForLLM;
+
                 if (ggf.IsEmptyItems())
                 {
                     ggf = Directory.GetFiles(GetCurrentModelPath, "*.gguf", SearchOption.AllDirectories)

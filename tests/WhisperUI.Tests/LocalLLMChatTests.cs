@@ -59,4 +59,37 @@ public class LocalLLMChatTests(AppFixture app)
             (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost) = (useOllama, command, host);
         }
     }, 120);
+    [Fact]
+    public Task ADroppedGgufIsTheModelLoadedAndItsAnswerEndsAtTheModelsEnd() => app.RunOnUI(async () =>
+    {
+        var (useLlamaCpp, active, folder, dropped) = (AppGlobalSettings.UseLlamaCpp, AppGlobalSettings.ActiveLLM, AppGlobalSettings.LocalLLMModelFolder, AppGlobalSettings.ModelFilePathForLLM);
+        var dir = Directory.CreateTempSubdirectory("whisperui-gguf").FullName;
+        try
+        {
+            var gguf = Path.Combine(dir, "dropped", "tiny.gguf");
+            Directory.CreateDirectory(Path.GetDirectoryName(gguf)!);
+            using (var script = System.Diagnostics.Process.Start("python3", [Path.Combine(AppContext.BaseDirectory, "../../../../../../shared/tiny-gguf.py"), gguf])) await script.WaitForExitAsync();
+            AppGlobalSettings.UseLlamaCpp = true;
+            AppGlobalSettings.ActiveLLM = "LLM";
+            AppGlobalSettings.LocalLLMModelFolder = Path.Combine(dir, "models"); // holds no model: only the dropped one can load
+            var vm = IOC.Container.GetInstance<Llama2ChatPageViewModel>();
+            vm.GetXamlRootCallback ??= () => app.Window.Content!.XamlRoot;
+            await vm.TryAddStorageItem(await StorageFile.GetFileFromPathAsync(gguf));
+            Assert.True(vm.IsReady);
+
+            vm.InputMessage = "hello tiny model";
+            vm.SendCommand!.Execute(null);
+            for (var i = 0; i < 300 && vm.Messages.LastOrDefault() is not { IsSystemMessage: true, MessageGenerator: null }; i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal("gguf model answer", vm.Messages[1].Message.Trim());
+            Assert.False(vm.IsResponding);
+        }
+        finally
+        {
+            (AppGlobalSettings.UseLlamaCpp, AppGlobalSettings.ActiveLLM, AppGlobalSettings.LocalLLMModelFolder, AppGlobalSettings.ModelFilePathForLLM) = (useLlamaCpp, active, folder, dropped);
+            Directory.Delete(dir, true);
+        }
+    }, 120);
 }
