@@ -59,6 +59,7 @@ public class LocalLLMChatTests(AppFixture app)
             (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost) = (useOllama, command, host);
         }
     }, 120);
+
     [Fact]
     public Task ADroppedGgufIsTheModelLoadedAndItsAnswerEndsAtTheModelsEnd() => app.RunOnUI(async () =>
     {
@@ -66,8 +67,7 @@ public class LocalLLMChatTests(AppFixture app)
         var dir = Directory.CreateTempSubdirectory("whisperui-gguf").FullName;
         try
         {
-            var gguf = Path.Combine(dir, "dropped", "tiny.gguf");
-            Directory.CreateDirectory(Path.GetDirectoryName(gguf)!);
+            var gguf = Path.Combine(dir, "tiny.gguf");
             using (var script = System.Diagnostics.Process.Start("python3", [Path.Combine(AppContext.BaseDirectory, "../../../../../../shared/tiny-gguf.py"), gguf])) await script.WaitForExitAsync();
             AppGlobalSettings.UseLlamaCpp = true;
             AppGlobalSettings.ActiveLLM = "LLM";
