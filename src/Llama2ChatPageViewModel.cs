@@ -944,7 +944,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                         {
                             AddToMessage(new MessageItem() { Message = finalMsg });
 
-                            IAsyncEnumerable<string> rmsg = AskAsync(finalMsg, modelPath);
+                            IAsyncEnumerable<string> rmsg = AskAsync(finalMsg, modelPath, token);
 
                             if (rmsg is WordsIAsyncEnumerable words)
                             {
@@ -2131,7 +2131,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     }
 
 
-    public IAsyncEnumerable<string> AskAsync(string prompt, string path)
+    public IAsyncEnumerable<string> AskAsync(string prompt, string path, CancellationToken token)
     {
         try
         {
@@ -2183,7 +2183,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     {
                         #region Connect To SignalR
 
-                        var hub = new Microsoft.AspNetCore.SignalR.Client.HubConnectionBuilder()
+                        await using var hub = new Microsoft.AspNetCore.SignalR.Client.HubConnectionBuilder()
                             .WithUrl(GlobalApp.Host + "/api/chatHub", Microsoft.AspNetCore.Http.Connections.HttpTransportType.WebSockets).Build();
 
                         var sid = Guid.NewGuid().ToString();
@@ -2233,7 +2233,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 antiPromptsTrim: AppGlobalSettings.XChatGPTChatLLMInferenceParamsAntiPromptsTrim2,
                                 antiPrompts: AppGlobalSettings.XChatGPTChatLLMInferenceParamsAntiPrompts2,
                                 configPayload: conigPayload
-                            ).ToJSONString(false), false, TimeSpan.FromSeconds(AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds));
+                            ).ToJSONString(false), false, TimeSpan.FromSeconds(AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds), token: token);
 
                         if (result.IsNotEmptyItems())
                         {
@@ -2260,6 +2260,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     finally
                     {
                         IOC.RunAtUI(() => { IsResponding = false; });
+                        running.Dispose();
                     }
                 });
 

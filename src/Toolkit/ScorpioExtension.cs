@@ -26,14 +26,15 @@ public static class Extension
 
     /// <summary>
     /// POSTs the body as JSON, or the given content. throwOnError rethrows what would otherwise
-    /// give an empty string.
+    /// give an empty string. A cancelled token ends the request as the timeout does.
     /// </summary>
     public static async Task<string> PostUrlStringAsync(string url, string body, bool throwOnError = false,
-        TimeSpan? timeout = null, HttpContent? content = null)
+        TimeSpan? timeout = null, HttpContent? content = null, CancellationToken token = default)
     {
         try
         {
-            using var cancel = new CancellationTokenSource(timeout ?? DefaultTimeout);
+            using var cancel = CancellationTokenSource.CreateLinkedTokenSource(token);
+            cancel.CancelAfter(timeout ?? DefaultTimeout);
             using var response = await Client.PostAsync(url,
                 content ?? new StringContent(body ?? string.Empty, Encoding.UTF8, "application/json"), cancel.Token);
             if (throwOnError)

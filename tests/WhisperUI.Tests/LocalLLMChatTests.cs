@@ -11,7 +11,9 @@ public class LocalLLMChatTests(AppFixture app)
     [Fact]
     public Task ChatTurnGoesThroughTheLocalServerTheAppStarts_ThenAHostThatNeverAnswersLeavesItNotReady() => app.RunOnUI(async () =>
     {
-        var (useOllama, command, host) = (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost);
+        var (useOllama, command, host, timeout) = (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds);
+        var vm = IOC.Container.GetInstance<Llama2ChatPageViewModel>();
+        var shownProgress = vm.RelativeProgress;
         try
         {
             var standIn = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/StandInServer/bin",
@@ -19,7 +21,6 @@ public class LocalLLMChatTests(AppFixture app)
             AppGlobalSettings.UseOllama = false;
             AppGlobalSettings.LocalLLMServerCommand = $"dotnet \"{standIn}\"";
             AppGlobalSettings.LocalLLMServerHost = $"http://127.0.0.1:{AppFixture.FreePort()}";
-            var vm = IOC.Container.GetInstance<Llama2ChatPageViewModel>();
             vm.GetXamlRootCallback ??= () => app.Window.Content!.XamlRoot; // as the Chat page does
             await vm.LoadAsync();
             Assert.True(vm.IsReady);
@@ -49,6 +50,30 @@ public class LocalLLMChatTests(AppFixture app)
             Assert.Equal("hello from the local server test", string.Concat(streamed));
             Assert.False(vm.IsResponding);
 
+            // Stopped while it streams, the request ends: its whole reply never replaces the streamed words.
+            var longMessage = string.Join(" ", Enumerable.Range(1, 40).Select(i => $"word{i}")); // 2 s at the stand-in's pace
+            vm.InputMessage = longMessage;
+            vm.SendCommand!.Execute(null);
+            for (var i = 0; i < 100 && vm.Messages.Count < 4; i++)
+            {
+                await Task.Delay(50);
+            }
+            vm.StopRespondingCommand!.Execute(null);
+            await Task.Delay(3000);
+            Assert.Equal(4, vm.Messages.Count);
+            Assert.NotNull(vm.Messages[3].MessageGenerator);
+
+            // An answer that outlasts XChatGPTChatLLMTimeoutSeconds still ends the progress shown for it.
+            var progress = new Progress();
+            (vm.RelativeProgress, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds) = (progress, 1);
+            vm.InputMessage = longMessage;
+            vm.SendCommand!.Execute(null);
+            for (var i = 0; i < 100 && (!progress.Started || progress.Running); i++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.True(progress.Started && !progress.Running);
+
             AppGlobalSettings.LocalLLMServerHost = $"http://127.0.0.1:{AppFixture.FreePort()}";
             vm.IsReady = false;
             await vm.LoadAsync();
@@ -56,9 +81,21 @@ public class LocalLLMChatTests(AppFixture app)
         }
         finally
         {
-            (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost) = (useOllama, command, host);
+            (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds) = (useOllama, command, host, timeout);
+            vm.RelativeProgress = shownProgress;
         }
     }, 120);
+
+    private sealed class Progress : bosxixi.Toolkit14.IRelativeProgressBar
+    {
+        public bool Started, Running;
+
+        public void Start() => Started = Running = true;
+
+        public void Stop() => Running = false;
+
+        public void Cancel() => Running = false;
+    }
 
     [Fact]
     public Task ADroppedGgufIsTheModelLoadedAndItsAnswerEndsAtTheModelsEnd() => app.RunOnUI(async () =>
