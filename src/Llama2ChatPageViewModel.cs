@@ -1138,6 +1138,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 && functionCall.functioncall.IsEqualToInsensitive("powershell")
                                 && CanUsePowershell())
                             {
+                                if (!await UserAllowsFunctionCallAsync(functionJSON))
+                                    return true;
+
                                 var stdOutBuffer = new StringBuilder();
                                 var stdErrBuffer = new StringBuilder();
 
@@ -1184,6 +1187,10 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 var settingNames = GetAISettingNames();
                                 if (settingNames.IsNotEmptyItems() && settingNames.Contains(functionCall.parameter))
                                 {
+                                    if (functionCall.parameter == nameof(AppGlobalSettings.PowershellScriptEnabled) &&
+                                        !await UserAllowsFunctionCallAsync(functionJSON))
+                                        return true;
+
                                     AppGlobalSettings.CurrentSettingsAccessor.SetValue(
                                         functionCall.parameter, functionCall.value);
                                     var newMessage =
@@ -2032,6 +2039,19 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         var bln = false;
         return AppGlobalSettings.PowershellScriptEnabled.IsNotEmptyItems() &&
                bool.TryParse(AppGlobalSettings.PowershellScriptEnabled, out bln) && bln;
+    }
+
+    /// <summary>Shows the user the assistant's function call; true when the user allows it.</summary>
+    private async Task<bool> UserAllowsFunctionCallAsync(string functionJSON)
+    {
+        var allowed = false;
+        await WinUI3Helper.DisplayDialogAsync(GetXamlRootCallback(),
+            "VoiceAssistant_AllowFunctionCallTitle".Translate(),
+            functionJSON,
+            new WinUI3Helper.DialogButtonAction("SCORPIOX_Code_AllowOnce".Translate(), () => { allowed = true; }),
+            null,
+            new WinUI3Helper.DialogButtonAction("Cancel".Translate(), () => { }));
+        return allowed;
     }
 
     private string[]? GetAISettingNames()
