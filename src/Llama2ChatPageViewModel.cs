@@ -1411,6 +1411,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         {
             SessionID = Guid.NewGuid().ToString();
             _RAGService?.Dispose();
+            _RAGService = null;
             mediaPlayerInstance.Stop();
 
             var changeColorProfile = true;
