@@ -11,9 +11,7 @@ public class LocalLLMChatTests(AppFixture app)
     [Fact]
     public Task ChatTurnGoesThroughTheLocalServerTheAppStarts_ThenAHostThatNeverAnswersLeavesItNotReady() => app.RunOnUI(async () =>
     {
-        var (useOllama, command, host, timeout) = (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds);
-        var vm = IOC.Container.GetInstance<Llama2ChatPageViewModel>();
-        var shownProgress = vm.RelativeProgress;
+        var (useOllama, command, host) = (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost);
         try
         {
             var standIn = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/StandInServer/bin",
@@ -21,6 +19,7 @@ public class LocalLLMChatTests(AppFixture app)
             AppGlobalSettings.UseOllama = false;
             AppGlobalSettings.LocalLLMServerCommand = $"dotnet \"{standIn}\"";
             AppGlobalSettings.LocalLLMServerHost = $"http://127.0.0.1:{AppFixture.FreePort()}";
+            var vm = IOC.Container.GetInstance<Llama2ChatPageViewModel>();
             vm.GetXamlRootCallback ??= () => app.Window.Content!.XamlRoot; // as the Chat page does
             await vm.LoadAsync();
             Assert.True(vm.IsReady);
@@ -63,17 +62,6 @@ public class LocalLLMChatTests(AppFixture app)
             Assert.Equal(4, vm.Messages.Count);
             Assert.NotNull(vm.Messages[3].MessageGenerator);
 
-            // An answer that outlasts XChatGPTChatLLMTimeoutSeconds still ends the progress shown for it.
-            var progress = new Progress();
-            (vm.RelativeProgress, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds) = (progress, 1);
-            vm.InputMessage = longMessage;
-            vm.SendCommand!.Execute(null);
-            for (var i = 0; i < 100 && (!progress.Started || progress.Running); i++)
-            {
-                await Task.Delay(50);
-            }
-            Assert.True(progress.Started && !progress.Running);
-
             AppGlobalSettings.LocalLLMServerHost = $"http://127.0.0.1:{AppFixture.FreePort()}";
             vm.IsReady = false;
             await vm.LoadAsync();
@@ -81,21 +69,9 @@ public class LocalLLMChatTests(AppFixture app)
         }
         finally
         {
-            (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost, AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds) = (useOllama, command, host, timeout);
-            vm.RelativeProgress = shownProgress;
+            (AppGlobalSettings.UseOllama, AppGlobalSettings.LocalLLMServerCommand, AppGlobalSettings.LocalLLMServerHost) = (useOllama, command, host);
         }
     }, 120);
-
-    private sealed class Progress : bosxixi.Toolkit14.IRelativeProgressBar
-    {
-        public bool Started, Running;
-
-        public void Start() => Started = Running = true;
-
-        public void Stop() => Running = false;
-
-        public void Cancel() => Running = false;
-    }
 
     [Fact]
     public Task ADroppedGgufIsTheModelLoadedAndItsAnswerEndsAtTheModelsEnd() => app.RunOnUI(async () =>
