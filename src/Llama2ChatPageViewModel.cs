@@ -55,7 +55,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         IWindowAccessor windowAccessor,
         IHttpStartServer httpStartServer,
         IRecordClient recordClient,
-        IRAGServiceFactory rAGServiceFactory,
+        IRAGServiceFactory ragServiceFactory,
         IMediaPlayerInstance mediaPlayerInstance,
         IDatabaseHelper databaseHelper,
         IUnkownFunctions unkownFunctions)
@@ -66,7 +66,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         WindowAccessor = windowAccessor;
         this.httpStartServer = httpStartServer;
         _recordClient = recordClient;
-        this.rAGServiceFactory = rAGServiceFactory;
+        this.ragServiceFactory = ragServiceFactory;
         this.mediaPlayerInstance = mediaPlayerInstance;
         this.databaseHelper = databaseHelper;
         this.unkownFunctions = unkownFunctions;
@@ -84,7 +84,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
     public string? SuggestFile { get; set; } = null;
 
-    private const string LUNUECE_GETALL = "[COMMAND_GETALL]";
+    private const string LUCENE_GETALL = "[COMMAND_GETALL]";
 
     private bool chatInited;
 
@@ -95,7 +95,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     public Func<string>? GetTextCallback;
     public Action<string>? SetTextCallback;
 
-    private string? myVar;
+    private string? _inputMessage;
 
     public Func<Microsoft.UI.Xaml.XamlRoot>? GetXamlRootCallback;
 
@@ -111,22 +111,22 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
     public string? InputMessage
     {
-        get => myVar;
+        get => _inputMessage;
         set
         {
             if (AppGlobalSettings.IsTranslatorGPTApp || AppGlobalSettings.IsSubtitleTranslatorApp || AppGlobalSettings.IsWhisperUIApp)
             {
-                Set(ref myVar, value);
+                Set(ref _inputMessage, value);
             }
             else
             {
                 if (value.EndsWith('\r') || value.EndsWith("\r\n") || value.EndsWith(Environment.NewLine))
                 {
-                    if (myVar.IsEmptyItems()) myVar = value?.Trim('\r');
+                    if (_inputMessage.IsEmptyItems()) _inputMessage = value?.Trim('\r');
                     SendCommand?.Execute(null);
                 }
                 else
-                    Set(ref myVar, value);
+                    Set(ref _inputMessage, value);
             }
         }
     }
@@ -137,7 +137,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     public XamlCommand<string>? OpenSelectedCommand;
 
     [GeneratedRegex(@"[\u0000-\u001F\u007F-\uFFFF]")]
-    private static partial Regex MyRegex();
+    private static partial Regex ControlOrNonAsciiCharRegex();
 
     public string? TranslatedText { get; set; } = null;
 
@@ -208,10 +208,10 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
         try
         {
-            var arr2 = strArr.TryFromJSONObject<JArray>();
-            if (arr2?.Count == 1)
+            var array = strArr.TryFromJSONObject<JArray>();
+            if (array?.Count == 1)
             {
-                var text = arr2.First.Value<string>();
+                var text = array.First.Value<string>();
 
                 if (text.IsNotEmptyItems())
                 {
@@ -462,7 +462,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                     
                                     if (message.IsNotEmptyItems())
                                     {
-                                        myVar = message;
+                                        _inputMessage = message;
 
                                         IOC.RunAtUI(() =>
                                         {
@@ -608,7 +608,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     }
                     else
                     {
-                        var hits = await LuceneInstantSearchAsync(LUNUECE_GETALL, path.AsArrayEX());
+                        var hits = await LuceneInstantSearchAsync(LUCENE_GETALL, path.AsArrayEX());
                         if (hits.IsNotEmptyItems())
                         {
                             var text = hits.FirstOrDefault().Text;
@@ -652,7 +652,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     var cancellationSource = new CancellationTokenSource();
 
                     _RAGService?.Dispose();
-                    _RAGService = rAGServiceFactory.Create();
+                    _RAGService = ragServiceFactory.Create();
 
                     if (AppGlobalSettings.UseVectorSQL)
                     {
@@ -737,7 +737,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     private static IEnumerable<TextChunk> ExtractTextChunkFromFileText(int page, int totalPage, string text, SourceDocument sourceDocument)
     {
         return text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-            .Select(x => MyRegex().Replace(x, ""))
+            .Select(x => ControlOrNonAsciiCharRegex().Replace(x, ""))
             .Where(x => !string.IsNullOrWhiteSpace(x))
             .Select(x => new TextChunk(sourceDocument)
             {
@@ -843,14 +843,14 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 RelativeProgress?.Stop();
                             });
 
-                            var final_msg = finalMsg;
+                            var prompt = finalMsg;
                             if (AppGlobalSettings.XChatGPTForceOutputLanguage)
                             {
                                 var additional = "XChatGPT_ForceOuputLanguageInstruction".Translate();
-                                final_msg = finalMsg + ", " + additional;
+                                prompt = finalMsg + ", " + additional;
                             }
 
-                            IAsyncEnumerable<string> rmsg = _gptClient.InferAsync(final_msg, Photos?.ToArray(), token);
+                            IAsyncEnumerable<string> rmsg = _gptClient.InferAsync(prompt, Photos?.ToArray(), token);
 
                             if (rmsg is WordsIAsyncEnumerable words)
                             {
@@ -865,12 +865,12 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
                                 if (AppGlobalSettings.IsTranslatorGPTApp && _gptClient is not GroqGPTClient)
                                 {
-                                    var rator = words.GetAsyncEnumerator() as WordsIAsyncEnumerable.WordsIAsyncEnumerator;
-                                    if (rator is not null)
+                                    var enumerator = words.GetAsyncEnumerator() as WordsIAsyncEnumerable.WordsIAsyncEnumerator;
+                                    if (enumerator is not null)
                                     {
-                                        rator.Added += (a, b) =>
+                                        enumerator.Added += (a, b) =>
                                         {
-                                            SetupTranslatedText(rator.GetFullText());
+                                            SetupTranslatedText(enumerator.GetFullText());
                                             IOC.RunAtUI(() => { RaisePropertyChanged(nameof(TranslatedText)); });
                                         };
                                     }
@@ -990,7 +990,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         }
     }
 
-    private string? ragapi =>
+    private string? ragHost =>
         WhisperUI.HttpStartServers.RagHttpStartServerMini.Instance?.Host;
 
     private async Task<SearchHit[]> LuceneInstantSearchAsync(string searchTerms, string[] includeFiles)
@@ -1006,12 +1006,12 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
         var fileHashs = includeFiles.Select(c =>
         {
-            using var video_stream = File.OpenRead(c);
-            return video_stream.GetMD5String();
+            using var stream = File.OpenRead(c);
+            return stream.GetMD5String();
         }).ToArray();
 
         var str = await bosxixi.ScorpioPlayer.Core.Extension.GetUrlStringAsync(
-            $"{ragapi}/api/rag/search?f={Uri.EscapeDataString(file)}" +
+            $"{ragHost}/api/rag/search?f={Uri.EscapeDataString(file)}" +
             $"&e={Uri.EscapeDataString(NativeResource.embedding_gguf)}" +
             $"&r={Uri.EscapeDataString(AppGlobalSettings.RagIndexFolder)}" +
             $"&fs={Uri.EscapeDataString(String.Join(',', fileHashs))}" +
@@ -1029,54 +1029,54 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     private bool useFunctionCallSearch => AppGlobalSettings.IsVoiceAssistantApp || AppGlobalSettings.IsChatPDFApp;
 
     [GeneratedRegex(@"(?<json>{(?:[^{}]|(?<Nested>{)|(?<-Nested>}))*(?(Nested)(?!))})")]
-    private static partial Regex MyFunctionCallRegex();
+    private static partial Regex FunctionCallJsonRegex();
 
     private async Task SpeakTextMessageAsync(string finalMsg, CancellationToken token)
     {
         if (_speechClient is not null && finalMsg.IsNotEmptyItems() && AppGlobalSettings.XChatGPTSpeechEnabled)
         {
-            var sts = finalMsg.Split(new[] { '\n', '!', '?' }).Where(c => c.IsNotEmptyItems() && !string.IsNullOrWhiteSpace(c))
+            var sentences = finalMsg.Split(new[] { '\n', '!', '?' }).Where(c => c.IsNotEmptyItems() && !string.IsNullOrWhiteSpace(c))
                 .ToArray();
 
-            var kvs = new ConcurrentDictionary<string, string>();
+            var speechFiles = new ConcurrentDictionary<string, string>();
 
-            for (int i = 0; i < sts.Length; i++)
+            for (int i = 0; i < sentences.Length; i++)
             {
-                var item = sts[i];
+                var item = sentences[i];
 
                 if (token.IsCancellationRequested)
                     break;
 
-                string wfn = null;
+                string wavFile = null;
                 {
-                    if (kvs.ContainsKey(item))
+                    if (speechFiles.ContainsKey(item))
                     {
-                        wfn = kvs[item];
+                        wavFile = speechFiles[item];
                     }
                 }
 
-                if (wfn.IsEmptyItems())
+                if (wavFile.IsEmptyItems())
                 {
-                    wfn = await _speechClient.SpeekAsync(item, token);
+                    wavFile = await _speechClient.SpeekAsync(item, token);
                 }
 
-                if (wfn.IsNotEmptyItems() && File.Exists(wfn))
+                if (wavFile.IsNotEmptyItems() && File.Exists(wavFile))
                 {
-                    var i2 = i + 1;
-                    if (i2 < sts.Length)
+                    var nextIndex = i + 1;
+                    if (nextIndex < sentences.Length)
                     {
-                        var nextItem = sts[i2];
+                        var nextItem = sentences[nextIndex];
                         Task.Run(async () =>
                         {
-                            var wfn2 = await _speechClient.SpeekAsync(nextItem, token);
-                            if (wfn2.IsNotEmptyItems() && File.Exists(wfn2))
+                            var nextWavFile = await _speechClient.SpeekAsync(nextItem, token);
+                            if (nextWavFile.IsNotEmptyItems() && File.Exists(nextWavFile))
                             {
-                                kvs[nextItem] = wfn2;
+                                speechFiles[nextItem] = nextWavFile;
                             }
                         }, token);
                     }
 
-                    await mediaPlayerInstance.PlayAsync(wfn);
+                    await mediaPlayerInstance.PlayAsync(wavFile);
                 }
             }
         }
@@ -1108,7 +1108,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
             }
             else
             {
-                var match = MyFunctionCallRegex().Match(finalMsg);
+                var match = FunctionCallJsonRegex().Match(finalMsg);
                 if (match.Success)
                 {
                     functionJSON = match.Groups["json"].Value;
@@ -1176,8 +1176,8 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                         stderr = std_err,
                                     }.ToJSONString();
 
-                                var modalPath = await GPTCommon.GetCurrentModelGPTPathAsync();
-                                await PromptMessage(newMessage, modalPath, true);
+                                var modelPath = await GPTCommon.GetCurrentModelGPTPathAsync();
+                                await PromptMessage(newMessage, modelPath, true);
                                 return true;
                             }
 
@@ -1196,37 +1196,37 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                     var newMessage =
                                         "provide response base on the function result message (don't make another functioncall in the answer, and don't mention this in your response): " +
                                         $"Change Settings for {functionCall.parameter} to {functionCall.value}, completed, please restart chat session to take effect of the setting change.";
-                                    var modalPath = await GPTCommon.GetCurrentModelGPTPathAsync();
-                                    await PromptMessage(newMessage, modalPath, true);
+                                    var modelPath = await GPTCommon.GetCurrentModelGPTPathAsync();
+                                    await PromptMessage(newMessage, modelPath, true);
                                     return true;
                                 }
                             }
 
-                            var parame = functionCall.parameter;
+                            var query = functionCall.parameter;
                             if (!functionCall.functioncall.IsEqualToInsensitive("search"))
                             {
                                 //because sometimes it dumb, only send parameter
-                                parame = functionCall.functioncall + " " + functionCall.parameter;
+                                query = functionCall.functioncall + " " + functionCall.parameter;
                             }
 
-                            await SpeakTextMessageAsync("Searching for " + parame + ", please wait", token);
+                            await SpeakTextMessageAsync("Searching for " + query + ", please wait", token);
 
                             var str = await bosxixi.ScorpioPlayer.Core.Extension.GetUrlStringAsync(
-                                "https://tools-gateway.example/api/chrome/search?q=" + Uri.EscapeDataString(parame));
+                                "https://tools-gateway.example/api/chrome/search?q=" + Uri.EscapeDataString(query));
 
                             if (str.IsNotEmptyItems())
                             {
-                                var obj = str.FromJSONObject<string>();
+                                var searchResult = str.FromJSONObject<string>();
 
-                                if (obj.IsNotEmptyItems())
+                                if (searchResult.IsNotEmptyItems())
                                 {
-                                    var obj2 = new { source = obj }.ToJSONString(indent: true, escapeDouble: true);
+                                    var sourceJson = new { source = searchResult }.ToJSONString(indent: true, escapeDouble: true);
 
                                     var newMessage =
                                         "provide answer for above question base on web search result (don't make another functioncall in the answer, and don't mention this in your response): " +
-                                        obj2;
-                                    var modalPath = await GPTCommon.GetCurrentModelGPTPathAsync();
-                                    await PromptMessage(newMessage, modalPath, true);
+                                        sourceJson;
+                                    var modelPath = await GPTCommon.GetCurrentModelGPTPathAsync();
+                                    await PromptMessage(newMessage, modelPath, true);
                                     return true;
                                 }
                             }
@@ -1287,12 +1287,12 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         }
     }
 
-    private object? _item = default;
+    private object? _selectedItem = default;
 
     public object? SelectedItem
     {
-        get => _item;
-        set => Set(ref _item, value);
+        get => _selectedItem;
+        set => Set(ref _selectedItem, value);
     }
 
     public bool IsRecording => _recordClient?.IsRecording ?? false;
@@ -1306,44 +1306,44 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         set => Set(ref _isResponding, value);
     }
 
-    private bool _IsIndexing = false;
+    private bool _isIndexing = false;
 
     public bool IsIndexing
     {
-        get => _IsIndexing;
-        set => Set(ref _IsIndexing, value);
+        get => _isIndexing;
+        set => Set(ref _isIndexing, value);
     }
 
-    private double _IsIndexingProgress = 0.0;
+    private double _indexingProgress = 0.0;
 
     public double IndexingProgress
     {
-        get => _IsIndexingProgress;
-        set => Set(ref _IsIndexingProgress, value);
+        get => _indexingProgress;
+        set => Set(ref _indexingProgress, value);
     }
 
-    private double _IsIndexingProgressMin = 0.0;
+    private double _indexingProgressMin = 0.0;
 
     public double IndexingProgressMin
     {
-        get => _IsIndexingProgressMin;
-        set => Set(ref _IsIndexingProgressMin, value);
+        get => _indexingProgressMin;
+        set => Set(ref _indexingProgressMin, value);
     }
 
-    private double _IsIndexingProgressMax = 1.0;
+    private double _indexingProgressMax = 1.0;
 
     public double IndexingProgressMax
     {
-        get => _IsIndexingProgressMax;
-        set => Set(ref _IsIndexingProgressMax, value);
+        get => _indexingProgressMax;
+        set => Set(ref _indexingProgressMax, value);
     }
 
-    private string _IndexingStatus = string.Empty;
+    private string _indexingStatus = string.Empty;
 
     public string IndexingStatus
     {
-        get => _IndexingStatus;
-        set => Set(ref _IndexingStatus, value);
+        get => _indexingStatus;
+        set => Set(ref _indexingStatus, value);
     }
 
     private bool _isReady;
@@ -1749,8 +1749,8 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 }
                                 else
                                 {
-                                    var btmp = await Windows.Storage.StorageFile.GetFileFromPathAsync(srtFile);
-                                    await TryAddStorageItem(btmp);
+                                    var srtStorageFile = await Windows.Storage.StorageFile.GetFileFromPathAsync(srtFile);
+                                    await TryAddStorageItem(srtStorageFile);
                                 }
 
                                 if (Files.IsNotEmptyItems())
@@ -1758,7 +1758,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                     SelectedFiles = Files;
 
                                     string first = null;
-                                    string infDbEmbed = null;
+                                    string documentText = null;
 
 
                                     var items = SelectedFiles
@@ -1771,10 +1771,10 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                         try
                                         {
                                             first = items.FirstOrDefault();
-                                            infDbEmbed = await File.ReadAllTextAsync(first);
-                                            if (infDbEmbed.Length / 4.0 > 1024)
+                                            documentText = await File.ReadAllTextAsync(first);
+                                            if (documentText.Length / 4.0 > 1024)
                                             {
-                                                infDbEmbed = string.Empty;
+                                                documentText = string.Empty;
                                             }
                                         }
                                         catch (Exception exception)
@@ -1788,7 +1788,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                     var current = new
                                     {
                                         title = title.IfEmptyUse(first) ?? "",
-                                        document = infDbEmbed,
+                                        document = documentText,
                                     }.ToJSONString();
 
                                     var dateNow = DateTime.Now.ToString();
@@ -1842,10 +1842,10 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                             {
                                 SelectedFiles = Files;
 
-                                var log = new Apps.ChatGPT.Services.OllamaGPTClient(customEvent);
-                                log.GGUF = SelectedFiles?.FirstOrDefault().File.FullName;
-                                done = await log.CreateNewSession(message);
-                                if (done) _gptClient = log;
+                                var gptClient = new Apps.ChatGPT.Services.OllamaGPTClient(customEvent);
+                                gptClient.GGUF = SelectedFiles?.FirstOrDefault().File.FullName;
+                                done = await gptClient.CreateNewSession(message);
+                                if (done) _gptClient = gptClient;
                             }
                         }
                     }
@@ -1943,9 +1943,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     {
         if (!created && AppGlobalSettings.ActiveLLM.IsEqualToInsensitive("Ollama"))
         {
-            var log = new Apps.ChatGPT.Services.OllamaGPTProxyClient(customEvent);
-            created = await log.CreateNewSession(prompt);
-            if (created) _gptClient = log;
+            var gptClient = new Apps.ChatGPT.Services.OllamaGPTProxyClient(customEvent);
+            created = await gptClient.CreateNewSession(prompt);
+            if (created) _gptClient = gptClient;
         }
 
         return created;
@@ -1955,9 +1955,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     {
         if (!created && AppGlobalSettings.ActiveLLM.IsEqualToInsensitive("AzureOpenAI"))
         {
-            var log = new Apps.ChatGPT.Services.AzureAIGPTClient(customEvent);
-            created = await log.CreateNewSession(prompt);
-            if (created) _gptClient = log;
+            var gptClient = new Apps.ChatGPT.Services.AzureAIGPTClient(customEvent);
+            created = await gptClient.CreateNewSession(prompt);
+            if (created) _gptClient = gptClient;
         }
 
         return created;
@@ -1990,44 +1990,44 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         return created;
     }
 
-    private async Task<bool> TryInitLlamaCppAsync(string GetCurrentModelPath, bool created, string prompt)
+    private async Task<bool> TryInitLlamaCppAsync(string modelPath, bool created, string prompt)
     {
         if (!created && AppGlobalSettings.UseLlamaCpp)
         {
             if (AppGlobalSettings.ActiveLLM.IsEqualToInsensitive("Auto") || AppGlobalSettings.ActiveLLM.IsEqualToInsensitive("LLM"))
             {
-                var ggf = string.Empty;
+                var ggufPath = string.Empty;
                 var isCustomModel = false;
 
                 if (AppGlobalSettings.CustomLargeLanguageModelEnabled)
                 {
-                    var cust = AppGlobalSettings.CustomLargeLanguageModel?.Trim('"');
-                    if (cust is not null && cust.IsNotEmptyItems() && File.Exists(cust))
+                    var customModelPath = AppGlobalSettings.CustomLargeLanguageModel?.Trim('"');
+                    if (customModelPath is not null && customModelPath.IsNotEmptyItems() && File.Exists(customModelPath))
                     {
-                        ggf = cust;
+                        ggufPath = customModelPath;
                         isCustomModel = true;
                     }
                 }
 
-                if (ggf.IsEmptyItems() && File.Exists(AppGlobalSettings.ModelFilePathForLLM))
-                    ggf = AppGlobalSettings.ModelFilePathForLLM;
+                if (ggufPath.IsEmptyItems() && File.Exists(AppGlobalSettings.ModelFilePathForLLM))
+                    ggufPath = AppGlobalSettings.ModelFilePathForLLM;
 
-                if (ggf.IsEmptyItems())
+                if (ggufPath.IsEmptyItems())
                 {
-                    ggf = Directory.GetFiles(GetCurrentModelPath, "*.gguf", SearchOption.AllDirectories)
+                    ggufPath = Directory.GetFiles(modelPath, "*.gguf", SearchOption.AllDirectories)
                         .Where(c =>
                             new FileInfo(c).Name.ToLower()
                                 .Contains(AppGlobalSettings.gguf_model_name)
                         ).FirstOrDefault();
                 }
 
-                if (ggf.IsNotEmptyItems())
+                if (ggufPath.IsNotEmptyItems())
                 {
-                    var log = new Apps.ChatGPT.Services.LlamaGPTClient(customEvent);
-                    log.GGUF = ggf;
-                    log.IsCustomModel = isCustomModel;
-                    created = await log.CreateNewSession(prompt);
-                    if (created) _gptClient = log;
+                    var gptClient = new Apps.ChatGPT.Services.LlamaGPTClient(customEvent);
+                    gptClient.GGUF = ggufPath;
+                    gptClient.IsCustomModel = isCustomModel;
+                    created = await gptClient.CreateNewSession(prompt);
+                    if (created) _gptClient = gptClient;
                 }
             }
         }
@@ -2037,9 +2037,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
     private static bool CanUsePowershell()
     {
-        var bln = false;
+        var enabled = false;
         return AppGlobalSettings.PowershellScriptEnabled.IsNotEmptyItems() &&
-               bool.TryParse(AppGlobalSettings.PowershellScriptEnabled, out bln) && bln;
+               bool.TryParse(AppGlobalSettings.PowershellScriptEnabled, out enabled) && enabled;
     }
 
     /// <summary>Shows the user the assistant's function call; true when the user allows it.</summary>
@@ -2083,7 +2083,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     public XamlCommand<string>? AddAttachmentCommand;
     private readonly ICustomEvent customEvent;
     private readonly IHttpStartServer httpStartServer;
-    private readonly IRAGServiceFactory rAGServiceFactory;
+    private readonly IRAGServiceFactory ragServiceFactory;
     private readonly IMediaPlayerInstance mediaPlayerInstance;
     private readonly IDatabaseHelper databaseHelper;
     private readonly IUnkownFunctions unkownFunctions;
@@ -2222,10 +2222,10 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                         #endregion
 
 
-                        string conigPayload = null;
+                        string configPayload = null;
                         if (AppGlobalSettings.XChatGPTChatLLMModelParamsEnabled)
                         {
-                            conigPayload = (new
+                            configPayload = (new
                             {
                                 contextSize = AppGlobalSettings.XChatGPTChatLLMModelParamsContextSize,
                                 mainGpu = AppGlobalSettings.XChatGPTChatLLMModelParamsMainGpu,
@@ -2253,7 +2253,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 promptTemplate: AppGlobalSettings.XChatGPTChatLLMInferenceParamsPromptTemplate2,
                                 antiPromptsTrim: AppGlobalSettings.XChatGPTChatLLMInferenceParamsAntiPromptsTrim2,
                                 antiPrompts: AppGlobalSettings.XChatGPTChatLLMInferenceParamsAntiPrompts2,
-                                configPayload: conigPayload
+                                configPayload: configPayload
                             ).ToJSONString(false), false, TimeSpan.FromSeconds(AppGlobalSettings.XChatGPTChatLLMTimeoutSeconds), token: token);
 
                         if (result.IsNotEmptyItems())
