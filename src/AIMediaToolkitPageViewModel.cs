@@ -73,7 +73,7 @@ public class AIMediaToolkitPageViewModel : ViewModelBase
     public AIMediaToolkitPageViewModel(ICustomEvent customEvent)
     {
         this.customEvent = customEvent;
-        UseLocalDispather = false;
+        UseLocalDispatcher = false;
         ChatMessages.CollectionChanged += (s, e) => RaisePropertyChanged(nameof(HasChatMessages));
 
         PickFileCommand = new SimpleCommand(async p =>

@@ -141,7 +141,7 @@ namespace WhisperUI
             this.Navigation = navigation;
             this.customEvent = customEvent;
             this.sshService = sshService;
-            UseLocalDispather = false;
+            UseLocalDispatcher = false;
             
             ChatMessages = new ObservableCollection<SSHChatMessage>();
 

@@ -44,7 +44,7 @@ public partial class App : Application
         container.RegisterSingleton<IHttpStartServer, LocalLLMHttpStartServer>();
         container.RegisterSingleton<IRecordClient, StandInMicrophone>();
         container.RegisterSingleton<IMediaPlayerInstance, AplayMediaPlayerInstance>();
-        container.RegisterSingleton<IUnkownFunctions, AlsaUnkownFunctions>();
+        container.RegisterSingleton<IAudioCaptureFunctions, AlsaAudioCaptureFunctions>();
         container.RegisterSingleton<IRAGServiceFactory, RAGServiceFactory>();
         container.RegisterSingleton<IDatabaseHelper, SqliteDatabaseHelper>();
         container.RegisterSingleton<Llama2ChatPageViewModel>();

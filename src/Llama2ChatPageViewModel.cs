@@ -58,7 +58,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         IRAGServiceFactory ragServiceFactory,
         IMediaPlayerInstance mediaPlayerInstance,
         IDatabaseHelper databaseHelper,
-        IUnkownFunctions unkownFunctions)
+        IAudioCaptureFunctions audioCaptureFunctions)
     {
         Instance = this;
         Navigation = navigation;
@@ -69,8 +69,8 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
         this.ragServiceFactory = ragServiceFactory;
         this.mediaPlayerInstance = mediaPlayerInstance;
         this.databaseHelper = databaseHelper;
-        this.unkownFunctions = unkownFunctions;
-        UseLocalDispather = true;
+        this.audioCaptureFunctions = audioCaptureFunctions;
+        UseLocalDispatcher = true;
         InitCommands();
     }
 
@@ -430,11 +430,11 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
             mediaPlayerInstance.Stop();
             if (signal == "signal received")
             {
-                var devices = unkownFunctions.GetAudioCaptureDevices();
+                var devices = audioCaptureFunctions.GetAudioCaptureDevices();
                 if (devices.IsNotEmptyItems())
                 {
                     var first = devices.FirstOrDefault();
-                    unkownFunctions.StartAudioSessionWithDevice(first);
+                    audioCaptureFunctions.StartAudioSessionWithDevice(first);
                 }
 
                 try
@@ -633,7 +633,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                 }
             }
 
-            RagHelper.ChuncksTextChunk(contents);
+            RagHelper.ChunkTextChunks(contents);
 
             IOC.RunAtUI(() =>
             {
@@ -1057,7 +1057,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
                 if (wavFile.IsEmptyItems())
                 {
-                    wavFile = await _speechClient.SpeekAsync(item, token);
+                    wavFile = await _speechClient.SpeakAsync(item, token);
                 }
 
                 if (wavFile.IsNotEmptyItems() && File.Exists(wavFile))
@@ -1068,7 +1068,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                         var nextItem = sentences[nextIndex];
                         Task.Run(async () =>
                         {
-                            var nextWavFile = await _speechClient.SpeekAsync(nextItem, token);
+                            var nextWavFile = await _speechClient.SpeakAsync(nextItem, token);
                             if (nextWavFile.IsNotEmptyItems() && File.Exists(nextWavFile))
                             {
                                 speechFiles[nextItem] = nextWavFile;
@@ -2086,7 +2086,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
     private readonly IRAGServiceFactory ragServiceFactory;
     private readonly IMediaPlayerInstance mediaPlayerInstance;
     private readonly IDatabaseHelper databaseHelper;
-    private readonly IUnkownFunctions unkownFunctions;
+    private readonly IAudioCaptureFunctions audioCaptureFunctions;
     private IRAGService _RAGService;
     private string _recordingSignal;
     private IListenClient _listenClient;

@@ -36,7 +36,7 @@ namespace Linux
     /// <summary>
     /// The machine's audio capture devices.
     /// </summary>
-    public interface IUnkownFunctions
+    public interface IAudioCaptureFunctions
     {
         IEnumerable<string> GetAudioCaptureDevices();
 
@@ -61,7 +61,7 @@ namespace bosxixi.UI2.Services
         public async Task StartRecordingAsync(Func<string, Task> onRecorded, CancellationToken cancellationToken)
         {
             var file = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.wav");
-            var device = AppGlobalSettings.XChatGPTRecordDevice is { Length: > 0 } named ? named : AlsaUnkownFunctions.SessionDevice ?? "default";
+            var device = AppGlobalSettings.XChatGPTRecordDevice is { Length: > 0 } named ? named : AlsaAudioCaptureFunctions.SessionDevice ?? "default";
             var error = new StringBuilder();
             _stop?.Cancel();
             _stop = new CancellationTokenSource();
@@ -144,7 +144,7 @@ namespace bosxixi.UI2.Services
 namespace Linux
 {
     /// <summary>The ALSA capture devices (arecord -L).</summary>
-    public class AlsaUnkownFunctions : IUnkownFunctions
+    public class AlsaAudioCaptureFunctions : IAudioCaptureFunctions
     {
         /// <summary>The device the audio session was opened on; ArecordRecordClient records from it.</summary>
         public static string? SessionDevice { get; private set; }

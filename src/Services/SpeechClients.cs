@@ -13,7 +13,7 @@ namespace Apps.ChatGPT.Services;
 /// </summary>
 public interface ISpeechClient : IDisposable
 {
-    Task<string> SpeekAsync(string text, CancellationToken token);
+    Task<string> SpeakAsync(string text, CancellationToken token);
 }
 
 /// <summary>
@@ -46,7 +46,7 @@ public abstract class SpeechService : ISpeechClient
         }
     }
 
-    public async Task<string> SpeekAsync(string text, CancellationToken token)
+    public async Task<string> SpeakAsync(string text, CancellationToken token)
     {
         try
         {

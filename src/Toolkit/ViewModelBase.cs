@@ -20,7 +20,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
     /// When true, PropertyChanged is raised through the UI dispatcher that created the view
     /// model, so code running on other threads can change bound properties.
     /// </summary>
-    protected bool UseLocalDispather { get; set; }
+    protected bool UseLocalDispatcher { get; set; }
 
     public bool IsBusy
     {
@@ -77,7 +77,7 @@ public abstract class ViewModelBase : INotifyPropertyChanged
 
     public void RaisePropertyChanged(string propertyName)
     {
-        if (UseLocalDispather && _dispatcher is not null && !_dispatcher.HasThreadAccess)
+        if (UseLocalDispatcher && _dispatcher is not null && !_dispatcher.HasThreadAccess)
         {
             _dispatcher.TryEnqueue(() => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName)));
             return;

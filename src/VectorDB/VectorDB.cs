@@ -51,7 +51,7 @@ public static class RagHelper
     /// <summary>
     /// Joins each run of lines of one document's page into chunks of up to ChunkLength characters, in place.
     /// </summary>
-    public static void ChuncksTextChunk(List<TextChunk> chunks)
+    public static void ChunkTextChunks(List<TextChunk> chunks)
     {
         for (var i = chunks.Count - 1; i > 0; i--)
         {

@@ -12,7 +12,7 @@ public class InfrastructureTests(AppFixture app)
     {
         private string _text = string.Empty;
 
-        public SampleViewModel(bool useLocalDispatcher) => UseLocalDispather = useLocalDispatcher;
+        public SampleViewModel(bool useLocalDispatcher) => UseLocalDispatcher = useLocalDispatcher;
 
         public string Text { get => _text; set => Set(ref _text, value); }
 
