@@ -1048,11 +1048,9 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                     break;
 
                 string wavFile = null;
+                if (speechFiles.ContainsKey(item))
                 {
-                    if (speechFiles.ContainsKey(item))
-                    {
-                        wavFile = speechFiles[item];
-                    }
+                    wavFile = speechFiles[item];
                 }
 
                 if (wavFile.IsEmptyItems())
@@ -1144,24 +1142,18 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                                 var stdOutBuffer = new StringBuilder();
                                 var stdErrBuffer = new StringBuilder();
 
-                                var guid = Guid.NewGuid();
-                                var randomNumber = guid.ToString().GetStringStableHashCode();
-                                var randomNumber2 = randomNumber.ToString();
                                 var args = new List<string>();
                                 args.Add("-Command");
                                 args.Add(functionCall.parameter);
                                 try
                                 {
                                     await Cli.Wrap("powershell").WithArguments(args)
-                                        .WithStandardOutputPipe(PipeTarget.ToStringBuilder(stdOutBuffer, Encoding.UTF8 ?? Console.OutputEncoding))
-                                        .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stdErrBuffer, Encoding.UTF8 ?? Console.OutputEncoding))
+                                        .WithStandardOutputPipe(PipeTarget.ToStringBuilder(stdOutBuffer, Encoding.UTF8))
+                                        .WithStandardErrorPipe(PipeTarget.ToStringBuilder(stdErrBuffer, Encoding.UTF8))
                                         .WithValidation(CliWrap.CommandResultValidation.None)
                                         .ExecuteAsync();
                                 }
-                                catch (TaskCanceledException e1)
-                                {
-                                }
-                                catch (OperationCanceledException e2)
+                                catch (OperationCanceledException)
                                 {
                                 }
 
@@ -1819,7 +1811,7 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
                     this._gptClient?.Dispose();
                     _gptClient = null;
-                    #region Add More Looad options
+                    #region Add More Load options
 
                     if (AppGlobalSettings.IsChatGGUFApp)
                     {
@@ -2037,9 +2029,8 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
     private static bool CanUsePowershell()
     {
-        var enabled = false;
         return AppGlobalSettings.PowershellScriptEnabled.IsNotEmptyItems() &&
-               bool.TryParse(AppGlobalSettings.PowershellScriptEnabled, out enabled) && enabled;
+               bool.TryParse(AppGlobalSettings.PowershellScriptEnabled, out var enabled) && enabled;
     }
 
     /// <summary>Shows the user the assistant's function call; true when the user allows it.</summary>
@@ -2177,7 +2168,6 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                 }
 
                 IsResponding = true;
-                var source = new CancellationTokenSource();
                 RelativeProgress?.Start();
 
                 Task.Run(async () =>
@@ -2324,7 +2314,6 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
                 }
 
                 IsResponding = true;
-                var source = new CancellationTokenSource();
                 RelativeProgress?.Start();
 
                 _ = Task.Run(async () =>
@@ -2349,7 +2338,6 @@ public partial class Llama2ChatPageViewModel : ViewModelBase
 
                     try
                     {
-                        var sid = Guid.NewGuid().ToString("N");
                         var result = await this.agentic_http_server.AskAsync(prompt, callback);
 
 
