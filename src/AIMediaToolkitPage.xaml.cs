@@ -29,7 +29,7 @@ public sealed partial class AIMediaToolkitPage : Page
         // the visual tree.
         VM.GetXamlRootCallback = () => this.XamlRoot;
 
-        this.Loaded += HomePage_Loaded;
+        this.Loaded += AIMediaToolkitPage_Loaded;
 
         if (AppGlobalSettings.IsUno5App)
         {
@@ -47,7 +47,7 @@ public sealed partial class AIMediaToolkitPage : Page
         }
     }
 
-    private async void HomePage_Loaded(object sender, RoutedEventArgs e)
+    private async void AIMediaToolkitPage_Loaded(object sender, RoutedEventArgs e)
     {
         await ThemeColorVM.LoadAsync();
         await VM.LoadAsync();
